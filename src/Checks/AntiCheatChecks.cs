@@ -304,7 +304,7 @@ namespace Mirage.Check.Checks
                 it.Set(State.Info, "لم تبدأ اللعبة بالحماية من الغش على هذا الجهاز بعد (أو بحساب ويندوز آخر).");
                 return Task.CompletedTask;
             }
-            var lines = Text.Tail(launcherLog.FullName);
+            var lines = Text.Tail(launcherLog.FullName, 60);
             // Stays null when the tail holds no result line.
             Match? result = null;
             foreach (var ln in lines)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Mirage.Check.Platform.Server;
+using static Mirage.Check.Platform.Server;
 
 namespace Mirage.Check.Checks
 {

@@ -25,7 +25,7 @@ namespace Mirage.Check.Checks
 
         public static async Task Reach(Context ctx, CheckItem it)
         {
-            var (seconds, error) = await Server.ConnectAsync("203.0.113.10", 8443, 10000);
+            var (seconds, error) = await Server.ConnectAsync(Server.Host, Server.ApiPort, 10000);
             if (seconds is double d)
             {
                 ctx.ApiReachable = true;
@@ -333,7 +333,7 @@ namespace Mirage.Check.Checks
             int? routeIndex = null;
             // The interface Windows would use for the server's address. If this lookup fails, the
             // route stays unknown and the VPN verdict can only be Info or Ok.
-            try { routeIndex = Native.BestInterfaceTo(IPAddress.Parse("203.0.113.10")); } catch (Exception) { }
+            try { routeIndex = Native.BestInterfaceTo(IPAddress.Parse(Server.Host)); } catch (Exception) { }
 
             try
             {
@@ -407,7 +407,7 @@ namespace Mirage.Check.Checks
                  + " in " + Text.Inv(secs, "0.00") + " s");
             foreach (var l in hostsHits) it.Add("hosts file line: " + l.Trim());
 
-            var a = await Task.Run(() => PostStore("http://203.0.113.10/shop/enter", 15000));
+            var a = await Task.Run(() => PostStore("http://" + Server.Host + "/shop/enter", 15000));
             it.Add(("store window request: " + (a.Status > 0 ? "HTTP " + a.Status : "no answer") + " " + a.Location + " "
                     + (a.ServerName == null ? "" : "server " + a.ServerName) + " " + a.Error
                     + " in " + Text.Inv(a.Seconds, "0.00") + " s").Trim());

@@ -19,11 +19,17 @@ namespace Mirage.Check.Platform;
 public static class Server
 {
     /// <summary>SPKI pins of the API certificate. Only the API host is pinned; other hosts
-    /// get normal TLS validation.</summary>
-    public static readonly string[] ApiCertificatePins = ["sha256/BxqYyTQk2abn5hho8tQgUwzEvNTbYa1hl8hPTzY6TjI="];
-    public const string Host = "203.0.113.10";
+    /// get normal TLS validation. MIRAGE_CHECK_PIN adds one more, the stand-in server's.</summary>
+    public static readonly string[] ApiCertificatePins = ["sha256/BxqYyTQk2abn5hho8tQgUwzEvNTbYa1hl8hPTzY6TjI=",
+        .. Setting("MIRAGE_CHECK_PIN") is string pin ? new[] { pin } : []];
+    /// <summary>The update server; MIRAGE_CHECK_HOST points the program at another one.</summary>
+    public static readonly string Host = Setting("MIRAGE_CHECK_HOST") ?? "203.0.113.10";
     public const int ApiPort = 8443;
     public static string ApiBase => $"https://{Host}:{ApiPort}";
+
+    /// <summary>An environment setting, or null when it is unset or empty.</summary>
+    static string? Setting(string name)
+        => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : null;
 
     public static string PinOf(X509Certificate cert)
     {
