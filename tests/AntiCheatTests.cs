@@ -67,15 +67,12 @@ public class AntiCheatTests
     public async Task A_running_overlay_is_named()
     {
         using var overlay = Running("fraps");
-        try
-        {
-            var it = Item();
-            await AntiCheatChecks.Overlays(Ctx(), it);
+        var it = Item();
 
-            Assert.Equal(State.Info, it.State);
-            Assert.Contains("Fraps", it.Summary);
-        }
-        finally { overlay.Kill(); }
+        await AntiCheatChecks.Overlays(Ctx(), it);
+
+        Assert.Equal(State.Info, it.State);
+        Assert.Contains("Fraps", it.Summary);
     }
 
     [Fact]

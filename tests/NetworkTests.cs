@@ -159,14 +159,11 @@ public class NetworkTests
     public async Task A_running_VPN_program_off_the_route_is_only_noted()
     {
         using var vpn = Running("wireguard");
-        try
-        {
-            var it = Item();
-            await NetworkChecks.Vpn(Ctx(), it);
+        var it = Item();
 
-            Assert.Equal(State.Info, it.State);
-            Assert.Contains("VPN program running: wireguard", it.Evidence);
-        }
-        finally { vpn.Kill(); }
+        await NetworkChecks.Vpn(Ctx(), it);
+
+        Assert.Equal(State.Info, it.State);
+        Assert.Contains("VPN program running: wireguard", it.Evidence);
     }
 }

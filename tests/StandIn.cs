@@ -96,11 +96,20 @@ public sealed class StandIn : IDisposable
     }
 
     /// <summary>A running program of that name: a copy of sleep, ended when disposed.</summary>
-    public static Process Running(string name)
+    public static IDisposable Running(string name)
     {
         var file = Path.Combine(Dir("bin"), name);
         File.Copy("/bin/sleep", file, true);
-        return Process.Start(file, "60")!;
+        return new Ending(Process.Start(file, "60")!);
+    }
+
+    sealed class Ending(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
+        }
     }
 
     /// <summary>Windows' hosts file for the checks: they read it below Environment.SystemDirectory,
