@@ -36,8 +36,6 @@ public class LogTests
     [Fact]
     public async Task Crashes_of_the_game_in_Windows_log_are_a_warning()
     {
-        foreach (var source in new[] { "Application Error", "Application Hang" })
-            if (!EventLog.SourceExists(source)) EventLog.CreateEventSource(source, "Application");
         var game = Game();
         EventLog.WriteEntry("Application Error", "Faulting application name: client.exe, version: 1.0.0.0\n"
             + "Faulting application path: " + game + "/client.exe", EventLogEntryType.Error);

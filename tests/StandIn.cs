@@ -39,6 +39,9 @@ public sealed class StandIn : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir("data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir("config"));
         Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Dir("eventlog"));
+        // Windows always has its Application log; Mono's exists once a source writes to it.
+        foreach (var source in new[] { "Application Error", "Application Hang" })
+            EventLog.CreateEventSource(source, "Application");
         Directory.CreateDirectory(Patch);
         var launcher = new byte[300_000];
         new Random(7).NextBytes(launcher);
