@@ -52,10 +52,11 @@ internal static class Fixes
                 catch (Exception) { return 1; }
             case "folder-access":
                 if (ctx.GameDir == null) return 1;
-                Tool("attrib", $"-R \"{gameDir}\\*\" /S");
+                int readOnly = Tool("attrib", $"-R \"{gameDir}\\*\" /S");
                 // S-1-5-32-545 is this computer's Users group, named by its number so that it works
                 // in every language of Windows; (OI)(CI) hands the right down to what is inside.
-                return Tool("icacls", $"\"{gameDir}\" /grant *S-1-5-32-545:(OI)(CI)M /T /C /Q");
+                int rights = Tool("icacls", $"\"{gameDir}\" /grant *S-1-5-32-545:(OI)(CI)M /T /C /Q");
+                return readOnly != 0 ? readOnly : rights;
             case "defender-exclude":
                 if (ctx.GameDir == null) return 1;
                 return Tool(@"WindowsPowerShell\v1.0\powershell", "-NoProfile -NonInteractive -Command "
