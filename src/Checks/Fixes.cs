@@ -87,7 +87,7 @@ internal static class Fixes
     /// Keeps a copy of the hosts file beside it, then turns into comments exactly the lines that
     /// <see cref="NetworkChecks.HostsLineHits"/> names; every other line stays as it was.
     /// </summary>
-    internal static void CleanHosts(string path)
+    static void CleanHosts(string path)
     {
         // Latin-1 maps every byte to one character and back, so the lines left alone are written
         // back byte for byte, whatever the file's encoding.
