@@ -52,11 +52,10 @@ internal static class Fixes
                 catch (Exception) { return 1; }
             case "folder-access":
                 if (ctx.GameDir == null) return 1;
-                int readOnly = Tool("attrib", $"-R \"{gameDir}\\*\" /S");
                 // S-1-5-32-545 is this computer's Users group, named by its number so that it works
                 // in every language of Windows; (OI)(CI) hands the right down to what is inside.
-                int rights = Tool("icacls", $"\"{gameDir}\" /grant *S-1-5-32-545:(OI)(CI)M /T /C /Q");
-                return readOnly != 0 ? readOnly : rights;
+                return FirstFailure(Tool("attrib", $"-R \"{gameDir}\\*\" /S"),
+                    Tool("icacls", $"\"{gameDir}\" /grant *S-1-5-32-545:(OI)(CI)M /T /C /Q"));
             case "defender-exclude":
                 if (ctx.GameDir == null) return 1;
                 return Tool(@"WindowsPowerShell\v1.0\powershell", "-NoProfile -NonInteractive -Command "
@@ -65,23 +64,23 @@ internal static class Fixes
                 var setup = AntiCheatChecks.SetupExe(ctx);
                 var product = AntiCheatChecks.ProductId(ctx);
                 if (setup == null || product == null) return 1;
-                int config = Tool("sc", $"config {AntiCheatChecks.ServiceName} start= demand");
-                int install = Wait(setup, "install " + product);
-                return config != 0 ? config : install;
+                return FirstFailure(Tool("sc", $"config {AntiCheatChecks.ServiceName} start= demand"),
+                    Wait(setup, "install " + product));
             case "boot-normal":
                 var drive = Path.GetPathRoot(Environment.SystemDirectory)!.TrimEnd('\\');
                 // With BitLocker on, changed boot options make the next start ask for the recovery
                 // key, so its protection is suspended for one restart first, or nothing is changed.
                 if (Tool("manage-bde", $"-status {drive} -ProtectionAsErrorLevel") == 0
                     && Tool("manage-bde", $"-protectors -disable {drive} -RebootCount 1") != 0) return 1;
-                int testSigning = Tool("bcdedit", "/set testsigning off");
-                int integrity = Tool("bcdedit", "/set nointegritychecks off");
-                int debug = Tool("bcdedit", "/debug off");
-                return testSigning != 0 ? testSigning : integrity != 0 ? integrity : debug;
+                return FirstFailure(Tool("bcdedit", "/set testsigning off"),
+                    Tool("bcdedit", "/set nointegritychecks off"), Tool("bcdedit", "/debug off"));
             default:
                 return 2;
         }
     }
+
+    /// <summary>Every step has run; the exit code of the first that failed, or 0.</summary>
+    static int FirstFailure(params int[] codes) => codes.FirstOrDefault(c => c != 0);
 
     /// <summary>
     /// Keeps a copy of the hosts file beside it, then turns into comments exactly the lines that
