@@ -103,7 +103,11 @@ public sealed class StandIn : IDisposable
     {
         var file = Path.Combine(Dir("bin"), name);
         File.Copy("/bin/sleep", file, true);
-        return new Ending(Process.Start(file, "60")!);
+        var process = Process.Start(file, "60")!;
+        // Start returns before the new process has loaded the program, and until then it has
+        // another name.
+        SpinWait.SpinUntil(() => Process.GetProcessesByName(name).Length > 0, TimeSpan.FromSeconds(10));
+        return new Ending(process);
     }
 
     sealed class Ending(Process process) : IDisposable

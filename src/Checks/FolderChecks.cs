@@ -213,8 +213,11 @@ internal static class FolderChecks
                     n += Directory.EnumerateFiles(off, "*", SearchOption.AllDirectories).Count();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A folder that cannot be read to the end is not counted, so it is not called short.
+                it.Add("   folder " + folder + ": not counted (" + ex.Message + ")");
+                continue;
             }
             // A big folder counts as short below 97 % of its expected count, truncated to an int.
             // For reschar, 23,579 × 0.97 = 22,871.63, so 22,871 files still pass and 22,870 are

@@ -241,7 +241,7 @@ namespace Mirage.Check.Checks
             TimeSpan drift = DateTimeOffset.UtcNow - server;
             // A positive drift means this PC is ahead of the server. The number is formatted
             // without its sign, so the direction is given only by the words.
-            it.Add("This PC is " + Text.Inv(drift.TotalSeconds, "0") + " s " + (drift >= TimeSpan.Zero ? "ahead of" : "behind") + " the server");
+            it.Add("This PC is " + Text.Inv(Math.Abs(drift.TotalSeconds), "0") + " s " + (drift >= TimeSpan.Zero ? "ahead of" : "behind") + " the server");
             var apart = drift.Duration();
             // Up to 10 minutes of difference in either direction is accepted. Up to a day is a
             // Warn. A day or more means the date itself is wrong, which breaks certificate

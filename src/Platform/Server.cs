@@ -130,8 +130,8 @@ public static class Server
         return ms.ToArray();
     }
 
-    /// <summary>TCP connect only, no TLS. Returns (ms, error).</summary>
-    public static Task<(double? Ms, string? Error)> ConnectAsync(string host, int port, int timeoutMs = 10_000)
+    /// <summary>TCP connect only, no TLS. Returns (seconds, error).</summary>
+    public static Task<(double? Seconds, string? Error)> ConnectAsync(string host, int port, int timeoutMs = 10_000)
         => Task.Run(() =>
         {
             var sw = Stopwatch.StartNew();

@@ -85,9 +85,10 @@ public sealed class ChamferBorder : Decorator
         using (var ctx = g.Open())
         {
             double x0 = inset, y0 = inset, x1 = w - inset, y1 = h - inset;
-            // Insetting a 45 degree edge by t moves its ends by t times tan 22.5°, about 0.4142 t,
-            // so the shorter cut keeps the inner edge parallel to the outer one.
-            double cut = Math.Max(0, c - inset * 0.4142);
+            // Insetting a 45 degree edge by t moves its ends along the sides by t times tan 22.5°,
+            // while the inset corner moves by t, so the cut is t times (1 - tan 22.5°), about
+            // 0.5858 t, shorter and the inner edge stays parallel to the outer one, t inside it.
+            double cut = Math.Max(0, c - inset * 0.5858);
             ctx.BeginFigure(new Point(x0 + cut, y0), isFilled: true, isClosed: true);
             ctx.LineTo(new Point(x1 - cut, y0), isStroked: true, isSmoothJoin: false);
             ctx.LineTo(new Point(x1, y0 + cut), isStroked: true, isSmoothJoin: false);
