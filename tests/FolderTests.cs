@@ -130,7 +130,7 @@ public class FolderTests
         ctx.Manifest.Files[@"resmenu\fx.dds"] = (10, "");
 
         var missing = Item();
-        await FolderChecks.Complete_(ctx, missing);
+        await FolderChecks.Complete(ctx, missing);
         Assert.Equal(State.Warn, missing.State);
         Assert.Contains("Update list: 3 files, missing here 1, different size 0", missing.Evidence);
         Assert.Equal("open-launcher", Assert.Single(missing.Offered).Id);
@@ -138,7 +138,7 @@ public class FolderTests
         // 97 % of 23,579 is 22,871.6: one file fewer than 22,871 is short.
         for (int n = 22_870; n < 23_579; n++) File.Delete(Path.Combine(dir, "reschar", n + ".dat"));
         var shortFolder = Item();
-        await FolderChecks.Complete_(ctx, shortFolder);
+        await FolderChecks.Complete(ctx, shortFolder);
         Assert.Equal(State.Problem, shortFolder.State);
         Assert.Equal("site-download", Assert.Single(shortFolder.Offered).Id);
     }

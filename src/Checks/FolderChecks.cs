@@ -123,8 +123,8 @@ internal static class FolderChecks
         return Task.CompletedTask;
     }
 
-    // Complete_: is the game folder complete.
-    public static Task Complete_(Context ctx, CheckItem it)
+    // Complete: is the game folder complete.
+    public static Task Complete(Context ctx, CheckItem it)
     {
         if (ctx.GameDir == null)
         {
@@ -194,8 +194,8 @@ internal static class FolderChecks
         // only place that notices a game that was downloaded incompletely, because
         // the launcher cannot bring back the part that was never downloaded at all.
         // A file this copy's own patch has moved out of a big folder is not missing.
-        var short_ = new List<string>();
-        foreach (var t in Complete)
+        var shortFolders = new List<string>();
+        foreach (var t in BigFolders)
         {
             string folder = t.Folder, inFolder = Path.Combine(dir, folder);
             int n = 0;
@@ -228,12 +228,12 @@ internal static class FolderChecks
                    Text.N(t.Expected) + ")" + (isShort ? "  <-- short" : ""));
             if (isShort)
             {
-                short_.Add(folder);
+                shortFolders.Add(folder);
             }
         }
         // A short big folder wins over missing update files. Only a full download restores it, so
         // opening the launcher is not offered here.
-        if (short_.Count > 0)
+        if (shortFolders.Count > 0)
         {
             it.Offer(new Fix("site-download", "تنزيل اللعبة كاملة",
                 _ => Task.FromResult(NetworkChecks.Open(SiteDownload))));
@@ -934,7 +934,7 @@ internal static class FolderChecks
     }
 
     // The big folders and about how many files a complete game has in each.
-    static readonly (string Folder, int Expected)[] Complete =
+    static readonly (string Folder, int Expected)[] BigFolders =
     {
         ("reschar", 23_579), ("resmap", 4_998), ("resmenu", 5_744), ("resitem", 4_339),
         ("ressound", 3_514), ("reseffect", 1_786), ("ressystem", 1_158), ("ressyspvp", 1_153),

@@ -48,7 +48,7 @@ public sealed class Runner
             (c, i) => FolderChecks.Found(c, i, ChosenFolder));
         Add("dir.path", Groups.Folder, "اسم مسار المجلد وطوله", FolderChecks.PathName);
         Add("dir.launcher", Groups.Folder, "نسخة المشغل", FolderChecks.LauncherVersion);
-        Add("dir.complete", Groups.Folder, "اكتمال ملفات اللعبة", FolderChecks.Complete_);
+        Add("dir.complete", Groups.Folder, "اكتمال ملفات اللعبة", FolderChecks.Complete);
         Add("dir.place", Groups.Folder, "مكان المجلد والمساحة", FolderChecks.Place);
         Add("dir.access", Groups.Folder, "القراءة والكتابة في مجلد اللعبة", FolderChecks.Access);
         Add("dir.antivirus", Groups.Folder, "برنامج الحماية", FolderChecks.Antivirus);
