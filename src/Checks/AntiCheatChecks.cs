@@ -219,13 +219,13 @@ namespace Mirage.Check.Checks
             // Test signing counts when either source reports it: bit 0x2 of the code integrity
             // options or a whole TESTSIGNING word among the boot options. A null opts means the
             // options were unreadable, and then only the boot string decides.
-            bool testSigning = (opts != null && (opts.Value & 0x2) != 0) || key.Contains(" TESTSIGNING ");
+            bool testSigning = (opts != null && (opts.Value & Native.CiTestSign) != 0) || key.Contains(" TESTSIGNING ");
             // This flag is inverted: integrity checks count as off when bit 0x1 is clear.
             // DISABLE_INTEGRITY_CHECKS is matched as a substring because it is not padded like
             // TESTSIGNING.
-            bool noIntegrity = (opts != null && (opts.Value & 0x1) == 0) || key.Contains("DISABLE_INTEGRITY_CHECKS");
+            bool noIntegrity = (opts != null && (opts.Value & Native.CiEnabled) == 0) || key.Contains("DISABLE_INTEGRITY_CHECKS");
             // Kernel debugging is refused just like test mode.
-            bool kernelDebug = (opts != null && (opts.Value & 0x80) != 0)
+            bool kernelDebug = (opts != null && (opts.Value & Native.CiDebugMode) != 0)
                                || System.Text.RegularExpressions.Regex.IsMatch(key, @"\sDEBUG(\s|=)");
             var bad = new List<string>();
             if (testSigning) bad.Add("وضع الاختبار");

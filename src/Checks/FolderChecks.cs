@@ -27,9 +27,8 @@ internal static class FolderChecks
     // The longest path of a game file below the game folder.
     const int DeepestGameFile = 89;
 
-    // Offline together with "recall on data access" (0x400000, not named by this framework):
-    // a file OneDrive keeps online only.
-    const FileAttributes CloudOnly = FileAttributes.Offline | (FileAttributes)0x400000;
+    // Offline together with "recall on data access": a file OneDrive keeps online only.
+    const FileAttributes CloudOnly = FileAttributes.Offline | Native.RecallOnDataAccess;
 
     // Found: where the game folder is.
     public static Task Found(Context ctx, CheckItem it, string chosen)

@@ -403,7 +403,7 @@ namespace Mirage.Check.Checks
             try { hostsHits = File.ReadAllLines(HostsFile).Where(l => HostsLineHits(l) && l.ToLowerInvariant().Contains("gamigo")).ToList(); }
             catch (Exception) { }
             var (addrs, err, secs) = await Resolve(ClientStoreName, 8000);
-            it.Add("de.start.gamigo.com: " + (addrs.Length == 0 ? "no address" + (err == null ? "" : " (" + err + ")") : string.Join(", ", addrs.Take(4).Select(a => a.ToString())))
+            it.Add(ClientStoreName + ": " + (addrs.Length == 0 ? "no address" + (err == null ? "" : " (" + err + ")") : string.Join(", ", addrs.Take(4).Select(a => a.ToString())))
                  + " in " + Text.Inv(secs, "0.00") + " s");
             foreach (var l in hostsHits) it.Add("hosts file line: " + l.Trim());
 
