@@ -39,7 +39,7 @@ namespace Mirage.Check.Checks
             catch (Exception) { return null; }
         }
 
-        // ----- 5a: service state ----------------------------------------------
+        // ----- service state ----------------------------------------------
 
         public static Task Service(Context ctx, CheckItem it)
         {
@@ -109,7 +109,7 @@ namespace Mirage.Check.Checks
                 "سنشغل أداة التثبيت الرسمية من إيبك الموجودة في مجلد اللعبة، وسيطلب ويندوز إذنك."));
         }
 
-        // ----- 5b: game integrity ----------------------------------------------
+        // ----- game integrity ----------------------------------------------
 
         public static Task Files(Context ctx, CheckItem it)
         {
@@ -180,7 +180,7 @@ namespace Mirage.Check.Checks
             return Task.CompletedTask;
         }
 
-        // ----- 5c: Windows boot mode / Secure Boot ------------------------------
+        // ----- Windows boot mode / Secure Boot ------------------------------
 
         public static Task BootMode(Context ctx, CheckItem it)
         {
@@ -247,7 +247,7 @@ namespace Mirage.Check.Checks
             return Task.CompletedTask;
         }
 
-        // ----- 5d: virtual machine ----------------------------------------------
+        // ----- virtual machine ----------------------------------------------
 
         public static Task VirtualMachine(Context ctx, CheckItem it)
         {
@@ -286,7 +286,7 @@ namespace Mirage.Check.Checks
             return Task.CompletedTask;
         }
 
-        // ----- 5e: last protected start ------------------------------------------
+        // ----- last protected start ------------------------------------------
 
         public static Task LastStart(Context ctx, CheckItem it)
         {
@@ -384,7 +384,7 @@ namespace Mirage.Check.Checks
                       .Select(g => g.First())
                       .OrderByDescending(f => f.LastWriteTimeUtc).ToList();
         }
-        // ----- 5f: graphics overlays ----------------------------------------------
+        // ----- graphics overlays ----------------------------------------------
 
         public static Task Overlays(Context ctx, CheckItem it)
         {
