@@ -76,9 +76,8 @@ internal static class FolderChecks
     // The update list carries one "newest" hash for the launcher; it is compared with that.
     public static Task LauncherVersion(Context ctx, CheckItem it)
     {
-        string? gameDir = ctx.GameDir;
-        var l = gameDir == null ? null : Path.Combine(gameDir, "Mirage.Launcher.exe");
-        if (l == null || !File.Exists(l))
+        var launcher = ctx.GameDir == null ? null : Path.Combine(ctx.GameDir, "Mirage.Launcher.exe");
+        if (launcher == null || !File.Exists(launcher))
         {
             it.Set(State.Skipped, "لم يفحص لأن المشغل غير موجود.", "");
             return Task.CompletedTask;
@@ -89,7 +88,7 @@ internal static class FolderChecks
         {
             // ReadWrite and Delete sharing let the file be read while the launcher itself has it
             // open.
-            using (var fs = new FileStream(l, FileMode.Open, FileAccess.Read,
+            using (var fs = new FileStream(launcher, FileMode.Open, FileAccess.Read,
                        FileShare.ReadWrite | FileShare.Delete))
             using (var sha = SHA256.Create())
                 hash = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
@@ -102,8 +101,8 @@ internal static class FolderChecks
         }
 
         // The computed hash is always 64 hex characters, so taking 12 of them is in range.
-        it.Add("Launcher sha256 " + hash.Substring(0, 12) + ", " + Text.Size(new FileInfo(l).Length) +
-               ", modified " + File.GetLastWriteTime(l).ToString("yyyy-MM-dd HH:mm"));
+        it.Add("Launcher sha256 " + hash.Substring(0, 12) + ", " + Text.Size(new FileInfo(launcher).Length) +
+               ", modified " + File.GetLastWriteTime(launcher).ToString("yyyy-MM-dd HH:mm"));
 
         if (ctx.Manifest == null || !ctx.Manifest.Files.TryGetValue("Mirage.Launcher.new", out var latest))
         {
@@ -261,16 +260,15 @@ internal static class FolderChecks
     // ---- repair tools ----
     internal static FixResult OpenLauncher(Context ctx)
     {
-        string? gameDir2 = ctx.GameDir;
-        var l = gameDir2 == null ? null : Path.Combine(gameDir2, "Mirage.Launcher.exe");
-        if (l == null || !File.Exists(l))
+        var launcher = ctx.GameDir == null ? null : Path.Combine(ctx.GameDir, "Mirage.Launcher.exe");
+        if (launcher == null || !File.Exists(launcher))
         {
             return FixResult.Failed("المشغل غير موجود في مجلد اللعبة.");
         }
         try
         {
             // Start it where it lives, with the game folder as its working directory.
-            Process.Start(new ProcessStartInfo(l) { UseShellExecute = true, WorkingDirectory = ctx.GameDir! });
+            Process.Start(new ProcessStartInfo(launcher) { UseShellExecute = true, WorkingDirectory = ctx.GameDir! });
             return FixResult.Done("فتحنا المشغل.");
         }
         catch (Exception)

@@ -547,7 +547,7 @@ namespace Mirage.Check.Checks
                     // giving up. The result is reported as no addresses, with the wait given in
                     // whole seconds (for example, 8000 gives 8 s).
                     if (!t.Wait(timeoutMs)) return (new IPAddress[0], $"no answer in {timeoutMs / 1000} s", sw.Elapsed.TotalSeconds);
-                    return (t.Result, (string)null, sw.Elapsed.TotalSeconds);
+                    return (t.Result, null, sw.Elapsed.TotalSeconds);
                 }
                 catch (Exception e) { return (new IPAddress[0], e.GetBaseException().Message, sw.Elapsed.TotalSeconds); }
             });

@@ -132,7 +132,7 @@ public static class Server
 
     /// <summary>TCP connect only, no TLS. Returns (seconds, error).</summary>
     public static Task<(double? Seconds, string? Error)> ConnectAsync(string host, int port, int timeoutMs = 10_000)
-        => Task.Run(() =>
+        => Task.Run<(double? Seconds, string? Error)>(() =>
         {
             var sw = Stopwatch.StartNew();
             try
@@ -141,22 +141,22 @@ public static class Server
                 var iar = tcp.BeginConnect(host, port, null, null);
                 // On timeout the socket is disposed without EndConnect; the error text uses whole
                 // seconds, so 10 000 ms reads as 10 s.
-                if (!iar.AsyncWaitHandle.WaitOne(timeoutMs)) return ((double?)null, (string?)"no answer in " + timeoutMs / 1000 + " s");
+                if (!iar.AsyncWaitHandle.WaitOne(timeoutMs)) return (null, "no answer in " + timeoutMs / 1000 + " s");
                 tcp.EndConnect(iar);
-                return ((double?)sw.Elapsed.TotalSeconds, (string?)null);
+                return (sw.Elapsed.TotalSeconds, null);
             }
-            catch (Exception ex) { return ((double?)null, ex.Message); }
+            catch (Exception ex) { return (null, ex.Message); }
         });
 
     /// <summary>Fetches the TLS certificate presented by the server, with whatever validation fails allowed.</summary>
     public static Task<(CertInfo? Info, string? Error)> PeekCertificateAsync(int timeoutMs = 15_000)
-        => Task.Run(() =>
+        => Task.Run<(CertInfo? Info, string? Error)>(() =>
         {
             try
             {
                 using var tcp = new System.Net.Sockets.TcpClient();
                 var iar = tcp.BeginConnect(Host, ApiPort, null, null);
-                if (!iar.AsyncWaitHandle.WaitOne(timeoutMs)) return ((CertInfo?)null, (string?)"no answer");
+                if (!iar.AsyncWaitHandle.WaitOne(timeoutMs)) return (null, "no answer");
                 tcp.EndConnect(iar);
                 tcp.ReceiveTimeout = timeoutMs;
                 tcp.SendTimeout = timeoutMs;
@@ -167,10 +167,10 @@ public static class Server
                 using var ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false,
                     (_, cert, _, _) => { seen = cert is null ? null : new X509Certificate2(cert); return true; });
                 ssl.AuthenticateAsClient(Host);
-                if (seen is null) return ((CertInfo?)null, (string?)"no certificate");
+                if (seen is null) return (null, "no certificate");
                 using var c = new X509Certificate2(seen);
                 using var sha = SHA256.Create();
-                return ((CertInfo?)new CertInfo
+                return (new CertInfo
                 {
                     Pin = PinOf(c),
                     Subject = c.Subject,
@@ -179,9 +179,9 @@ public static class Server
                     NotAfter = c.NotAfter,
                     Sha256 = BitConverter.ToString(sha.ComputeHash(c.RawData)).Replace("-", ":"),
                     Ours = ApiCertificatePins.Contains(PinOf(c)),
-                }, (string?)null);
+                }, null);
             }
-            catch (Exception ex) { return ((CertInfo?)null, (string?)ex.GetType().Name + ": " + ex.Message); }
+            catch (Exception ex) { return (null, ex.GetType().Name + ": " + ex.Message); }
         });
 
     public sealed class CertInfo
