@@ -215,18 +215,18 @@ namespace Mirage.Check.Checks
             catch (Exception) { }
 
             // Padded with spaces so that only whole boot options match.
-            string key = " " + sso.ToUpperInvariant() + " ";
+            string bootOptions = " " + sso.ToUpperInvariant() + " ";
             // Test signing counts when either source reports it: bit 0x2 of the code integrity
             // options or a whole TESTSIGNING word among the boot options. A null opts means the
             // options were unreadable, and then only the boot string decides.
-            bool testSigning = (opts != null && (opts.Value & Native.CiTestSign) != 0) || key.Contains(" TESTSIGNING ");
+            bool testSigning = (opts != null && (opts.Value & Native.CiTestSign) != 0) || bootOptions.Contains(" TESTSIGNING ");
             // This flag is inverted: integrity checks count as off when bit 0x1 is clear.
             // DISABLE_INTEGRITY_CHECKS is matched as a substring because it is not padded like
             // TESTSIGNING.
-            bool noIntegrity = (opts != null && (opts.Value & Native.CiEnabled) == 0) || key.Contains("DISABLE_INTEGRITY_CHECKS");
+            bool noIntegrity = (opts != null && (opts.Value & Native.CiEnabled) == 0) || bootOptions.Contains("DISABLE_INTEGRITY_CHECKS");
             // Kernel debugging is refused just like test mode.
             bool kernelDebug = (opts != null && (opts.Value & Native.CiDebugMode) != 0)
-                               || System.Text.RegularExpressions.Regex.IsMatch(key, @"\sDEBUG(\s|=)");
+                               || Regex.IsMatch(bootOptions, @"\sDEBUG(\s|=)");
             var bad = new List<string>();
             if (testSigning) bad.Add("وضع الاختبار");
             if (noIntegrity) bad.Add("إيقاف فحص توقيع برامج التشغيل");
@@ -321,27 +321,27 @@ namespace Mirage.Check.Checks
             }
             string rc = result.Groups[1].Value, msg = result.Groups[2].Value;
             it.Add($"Last result ({launcherLog.LastWriteTime:yyyy-MM-dd HH:mm}): {rc}, '{msg}'");
-            string m2 = msg.ToLowerInvariant();
+            string lowered = msg.ToLowerInvariant();
             // The branches run in order and the first hit decides. Code 301 or "successfully
             // loaded" counts as success before any error wording is looked at.
-            if (rc == "301" || m2.Contains("successfully loaded"))
+            if (rc == "301" || lowered.Contains("successfully loaded"))
                 it.Set(State.Ok, "في آخر مرة بدأت الحماية من الغش مع اللعبة بنجاح.");
-            else if (m2.Contains("virtual machine"))
+            else if (lowered.Contains("virtual machine"))
                 it.Set(State.Problem, "رفضت الحماية من الغش التشغيل لأن الجهاز افتراضي.", "انظر نتيجة «جهاز افتراضي».");
-            else if (m2.Contains("driver signature") || m2.Contains("kernel debugging") || m2.Contains("test"))
+            else if (lowered.Contains("driver signature") || lowered.Contains("kernel debugging") || lowered.Contains("test"))
                 it.Set(State.Problem, "رفضت الحماية من الغش التشغيل بسبب وضع ويندوز.",
                     "انظر نتيجة «وضع تشغيل ويندوز» واضغط زر الإصلاح هناك.");
-            else if (m2.Contains("failed to execute the game process"))
+            else if (lowered.Contains("failed to execute the game process"))
             {
                 it.Set(State.Warn,
                     "في آخر مرة توقفت اللعبة لحظة تشغيلها («فشل تنفيذ عملية اللعبة»).",
                     "إن حدث هذا لكثير من اللاعبين في الوقت نفسه فالمشكلة عندنا ونعالجها، فتابع ديسكورد. وإلا: أعد تشغيل الجهاز، وأغلق برامج التسجيل والتراكب فوق الألعاب، وتأكد أن برنامج الحماية لم يحذف ملفا، ثم حاول مجددا. وإن تكرر فأرسل التقرير من الأسفل.");
             }
-            else if (m2.Contains("not installed"))
+            else if (lowered.Contains("not installed"))
                 it.Set(State.Problem, "قالت الحماية من الغش إنها غير مثبتة.", "انظر نتيجة «خدمة الحماية من الغش».");
-            else if (m2.Contains("content distribution network") || m2.Contains("cdn") || m2.Contains("connection"))
+            else if (lowered.Contains("content distribution network") || lowered.Contains("cdn") || lowered.Contains("connection"))
                 it.Set(State.Problem, "لم تصل الحماية من الغش إلى خوادم إيبك.", "انظر نتيجة «خوادم الحماية من الغش».");
-            else if (m2.Contains("already running"))
+            else if (lowered.Contains("already running"))
                 it.Set(State.Warn, "كانت لعبة أخرى بالحماية نفسها تعمل.",
                     "أغلق الألعاب الأخرى، أو أعد تشغيل الجهاز، ثم حاول مجددا.");
             else

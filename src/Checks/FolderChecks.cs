@@ -436,14 +436,14 @@ internal static class FolderChecks
         // Path length of the deepest game file: the folder, one separator, then the longest
         // relative name. A 160-character folder plus 1 plus 89 gives 250, which is a Warn; 170 + 1
         // + 89 = 260 is a Problem.
-        int tooLong = dir.Length + 1 + longest;
-        it.Add(string.Format("Longest game file path: {0} characters (Windows' limit 260)", tooLong));
-        if (tooLong >= 260)
+        int longestPath = dir.Length + 1 + longest;
+        it.Add(string.Format("Longest game file path: {0} characters (Windows' limit 260)", longestPath));
+        if (longestPath >= 260)
         {
             problems.Add((State.Problem, "مسار مجلد اللعبة طويل جدا.",
                 "بعض ملفات اللعبة لن تفتح لأن مسارها يتجاوز حد ويندوز. انقل مجلد اللعبة كاملا إلى مكان كل أسمائه بحروف إنجليزية وقصير، مثل C:\\Games\\Mirage، ثم افتح المشغل من المكان الجديد. لا تغير أسماء الملفات داخل المجلد."));
         }
-        else if (tooLong >= 240)
+        else if (longestPath >= 240)
         {
             problems.Add((State.Warn, "مسار مجلد اللعبة طويل.",
                 "يقترب مسار بعض ملفات اللعبة من حد ويندوز. انقل مجلد اللعبة كاملا إلى مكان كل أسمائه بحروف إنجليزية وقصير، مثل C:\\Games\\Mirage، ثم افتح المشغل من المكان الجديد. لا تغير أسماء الملفات داخل المجلد."));

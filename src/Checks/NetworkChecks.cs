@@ -136,14 +136,14 @@ namespace Mirage.Check.Checks
             // A 429 on either request outranks every other outcome, so a rate-limited download is
             // shown as a wait rather than as a broken server. The manifest is checked before the
             // speed file, so its Retry-After is the one used when both are limited.
-            var wall = new[] { manifest, speed }.FirstOrDefault(x => x.Status == 429);
-            if (wall != null)
+            var limited = new[] { manifest, speed }.FirstOrDefault(x => x.Status == 429);
+            if (limited != null)
             {
                 // Retry-After is read only as whole seconds and rounded up to minutes, never below
                 // one: 30 gives 1, 60 gives 1, 61 gives 2, 3600 gives 60. A date-form value, or
                 // none at all, does not parse and falls back to 60 minutes.
-                int retry = int.TryParse(wall.RetryAfter, out int s) ? Math.Max(1, (s + 59) / 60) : 60;
-                it.Add("Retry-After: " + (wall.RetryAfter ?? "-"));
+                int retry = int.TryParse(limited.RetryAfter, out int s) ? Math.Max(1, (s + 59) / 60) : 60;
+                it.Add("Retry-After: " + (limited.RetryAfter ?? "-"));
                 it.Set(State.Warn, "التنزيل متوقف مؤقتا.",
                        $"انتظر نحو {retry} دقيقة ثم افتح المشغل من جديد."
                      + " لا تحذف شيئا من مجلد اللعبة: يكمل المشغل من حيث توقف.");
@@ -616,7 +616,7 @@ namespace Mirage.Check.Checks
             {
                 // Anti-cheat's names are what the launcher refuses to open without: checked first,
                 // before the name we own, because it is what decides whether the game starts at all.
-                Offer(it);
+                OfferDnsFixes(it);
                 it.Set(State.Problem, "لا يجد جهازك عناوين خوادم إيبك.",
                        (publicFinds ? "خادم أسماء المواقع (DNS) في شبكتك لا يجيب عنها كما يجب. " : "")
                      + "تحتاج الحماية من الغش هذه الخوادم عند كل تشغيل. اضغط «مسح ذاكرة العناوين» ثم أعد الفحص."
@@ -625,7 +625,7 @@ namespace Mirage.Check.Checks
             }
             else if (bad.Count > 0)
             {
-                Offer(it);
+                OfferDnsFixes(it);
                 it.Set(State.Warn, "لا يجد جهازك عنوان موقع عالم السراب.",
                        (publicFinds ? "خادم أسماء المواقع (DNS) في شبكتك لا يجيب عنه كما يجب. " : "")
                      + "اضغط «مسح ذاكرة العناوين» ثم أعد الفحص. وإن بقيت المشكلة فاجعل «تعيين خادم DNS» في إعدادات الشبكة «تلقائي»،"
@@ -636,7 +636,7 @@ namespace Mirage.Check.Checks
         }
 
         /// <summary>The two fixes shown when a name does not resolve, whatever kind of name it is.</summary>
-        static void Offer(CheckItem it)
+        static void OfferDnsFixes(CheckItem it)
         {
             it.Offer(new Fix("dns-flush", "مسح ذاكرة العناوين", c => Fixes.FlushDns(c)));
             it.Offer(new Fix("network-settings", "فتح إعدادات الشبكة",

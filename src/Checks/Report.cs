@@ -30,7 +30,7 @@ internal static class Report
     public static Dictionary<string, object?> Build(Runner runner)
     {
         var ctx = runner.Context;
-        var groups = runner.Items.Select(i => new Dictionary<string, object?>
+        var results = runner.Items.Select(i => new Dictionary<string, object?>
         {
             ["id"] = i.Id,
             ["state"] = StateKey(i.State),
@@ -61,7 +61,7 @@ internal static class Report
             ["gameDir"] = ctx.GameDir is null ? null : Text.Scrub(ctx.GameDir),
             ["gameDirSource"] = ctx.GameDirSource,
             ["update"] = ctx.Manifest?.Version,
-            ["results"] = groups,
+            ["results"] = results,
             ["fixes"] = runner.FixLog.Select(f =>
                 $"{f.At:HH:mm:ss} {f.Id} {(f.Ok ? "ok" : "failed")} {f.Summary}").ToList(),
             ["epicLogs"] = logs,
