@@ -25,15 +25,15 @@ internal static class Shots
     /// render work of higher priority runs first; without it the snapshot can miss bindings and
     /// templates not yet applied.
     /// </summary>
-    private static void Pump() => System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke
-        (System.Windows.Threading.DispatcherPriority.Background, new System.Action(() => { }));
+    private static void Pump() => Dispatcher.CurrentDispatcher.Invoke
+        (DispatcherPriority.Background, new Action(() => { }));
 
-    private static void Save(System.Windows.FrameworkElement root, string path, int w, int h)
+    private static void Save(FrameworkElement root, string path, int w, int h)
     {
         // The element is never shown, so measure and arrange must be driven by hand at the target
         // size before rendering, or it renders at zero size.
-        root.Measure(new System.Windows.Size(w, h));
-        root.Arrange(new System.Windows.Rect(0, 0, w, h));
+        root.Measure(new Size(w, h));
+        root.Arrange(new Rect(0, 0, w, h));
         root.UpdateLayout();
         // The first layout pass can queue more work, such as list containers being generated, so
         // the queue is drained and layout run once more.
@@ -41,11 +41,11 @@ internal static class Shots
         root.UpdateLayout();
         // At 96 DPI one device-independent pixel is one image pixel, so a 1120 by 760 layout gives
         // a 1120 by 760 PNG.
-        var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var bmp = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
         bmp.Render(root);
-        var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
-        using var fs = System.IO.File.Create(path);
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(bmp));
+        using var fs = File.Create(path);
         enc.Save(fs);
     }
 
@@ -64,9 +64,9 @@ internal static class Shots
         Directory.CreateDirectory(outDir);
         // The window is built but never shown; only its content tree is laid out and rendered.
         var w = new MainWindow();
-        var root = (System.Windows.FrameworkElement)w.Content;
+        var root = (FrameworkElement)w.Content;
 
-        Save(root, System.IO.Path.Combine(outDir, "01-start.png"), 1120, 760);
+        Save(root, Path.Combine(outDir, "01-start.png"), 1120, 760);
 
         // Simulate a finished scan with problems found and fixes offered.
         foreach (var it in App.Runner.Items)
@@ -95,38 +95,38 @@ internal static class Shots
         w.SendButton.IsEnabled = true;
         w.SaveButton.IsEnabled = true;
         w.RunButton.Content = "أعد الفحص";
-        Save(root, System.IO.Path.Combine(outDir, "02-results.png"), 1120, 760);
+        Save(root, Path.Combine(outDir, "02-results.png"), 1120, 760);
 
         // The same results scrolled down, so the offered fix can be reviewed.
-        var vc = w.List.ItemContainerGenerator.ContainerFromItem(I("win.vc")) as System.Windows.FrameworkElement;
+        var vc = w.List.ItemContainerGenerator.ContainerFromItem(I("win.vc")) as FrameworkElement;
         vc?.BringIntoView();
         // BringIntoView only requests the scroll; pumping lets the scroll viewer apply the new
         // offset before the snapshot.
         Pump();
-        Save(root, System.IO.Path.Combine(outDir, "03-results-scrolled.png"), 1120, 760);
+        Save(root, Path.Combine(outDir, "03-results-scrolled.png"), 1120, 760);
 
         // The returned task is not awaited; only the dialog it shows is captured, and it is hidden
         // by hand afterwards instead of being answered.
         w.AskAsync("إعادة ويندوز إلى وضعه العادي",
             "سيطلب ويندوز إذنك، ثم نوقف وضع الاختبار بأوامر ويندوز نفسه. إن كان قرصك مشفرا ببت لوكر نوقف قفله لإعادة تشغيل واحدة فقط حتى لا يطلب مفتاح الاسترداد. بعد ذلك أعد تشغيل الجهاز.",
             "متابعة", "إلغاء");
-        Save(root, System.IO.Path.Combine(outDir, "04-confirm.png"), 1120, 760);
-        w.Dialog.Visibility = System.Windows.Visibility.Collapsed;
+        Save(root, Path.Combine(outDir, "04-confirm.png"), 1120, 760);
+        w.Dialog.Visibility = Visibility.Collapsed;
 
         w.ReportId.Text = "DG-7KQ2M9XA";
-        w.ReportIdPanel.Visibility = System.Windows.Visibility.Visible;
+        w.ReportIdPanel.Visibility = Visibility.Visible;
         w.ReportMessage.Text = "وصل التقرير. اكتب هذا الرقم لنا في ديسكورد مع وصف قصير لما يحدث.";
-        Save(root, System.IO.Path.Combine(outDir, "05-sent.png"), 1120, 760);
+        Save(root, Path.Combine(outDir, "05-sent.png"), 1120, 760);
 
         w.SetFilter(true);
-        Save(root, System.IO.Path.Combine(outDir, "07-problems-only.png"), 1120, 760);
+        Save(root, Path.Combine(outDir, "07-problems-only.png"), 1120, 760);
         // The filter is turned back off so the small-window image shows the full list.
         w.SetFilter(false);
 
         // A smaller window.
-        Save(root, System.IO.Path.Combine(outDir, "06-min-size.png"), 980, 620);
+        Save(root, Path.Combine(outDir, "06-min-size.png"), 980, 620);
         // Written last, so its presence marks that every image above was saved.
-        System.IO.File.WriteAllText(System.IO.Path.Combine(outDir, "result.txt"), "ok " + DateTime.Now.ToString("s"));
+        File.WriteAllText(Path.Combine(outDir, "result.txt"), "ok " + DateTime.Now.ToString("s"));
         return 0;
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Mirage.Check.Platform;
 using static Mirage.Check.Platform.Server;
 
 namespace Mirage.Check.Checks
@@ -14,7 +15,7 @@ namespace Mirage.Check.Checks
         /// <summary>GameDir はどう見つけたか（開いた/覚えている/隣/起動中/ショートカット/検索）。</summary>
         public string GameDirSource = "";
         /// <summary>検出した全候補（見つかった順、重複なし）。多いとき「どれを見るか」を出すのに使う。</summary>
-        public readonly System.Collections.Generic.List<string> GameDirCandidates = new System.Collections.Generic.List<string>();
+        public readonly List<string> GameDirCandidates = new List<string>();
 
         /// <summary>VC++ 再頒布可能パッケージが入っているか。</summary>
         public bool VcRuntimeOk = true;
@@ -31,10 +32,10 @@ namespace Mirage.Check.Checks
         public Manifest Manifest;
 
         /// <summary>ランチャーと同じ置き場。</summary>
-        public static string LocalMirage => System.IO.Path.Combine(
+        public static string LocalMirage => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mirage");
-        public static string LauncherLog => System.IO.Path.Combine(LocalMirage, "launcher.log");
-        static string RememberedFolderFile => System.IO.Path.Combine(LocalMirage, "check-folder.txt");
+        public static string LauncherLog => Path.Combine(LocalMirage, "launcher.log");
+        static string RememberedFolderFile => Path.Combine(LocalMirage, "check-folder.txt");
 
         /// <summary>見つかったゲーム場所を覚える。</summary>
         public void Remember(string dir)
@@ -42,8 +43,8 @@ namespace Mirage.Check.Checks
             // Remembering is best effort; a failure to write leaves the previous file, or none.
             try
             {
-                System.IO.Directory.CreateDirectory(LocalMirage);
-                System.IO.File.WriteAllText(RememberedFolderFile, dir);
+                Directory.CreateDirectory(LocalMirage);
+                File.WriteAllText(RememberedFolderFile, dir);
             }
             catch (Exception) { }
         }
@@ -69,10 +70,10 @@ namespace Mirage.Check.Checks
             {
                 // The remembered text is passed unchanged; AddCandidate trims and validates it, so
                 // a stale folder is ignored.
-                if (System.IO.File.Exists(RememberedFolderFile))
-                    AddCandidate(System.IO.File.ReadAllText(RememberedFolderFile), "remembered");
+                if (File.Exists(RememberedFolderFile))
+                    AddCandidate(File.ReadAllText(RememberedFolderFile), "remembered");
             }
-            catch (System.Exception) { }
+            catch (Exception) { }
 
             // 3) この App と同じフォルダ＝配布の置き方どおり
             AddCandidate(AppDomain.CurrentDomain.BaseDirectory, "next to this program");
@@ -83,11 +84,11 @@ namespace Mirage.Check.Checks
                 foreach (var p in Process.GetProcessesByName("Mirage.Launcher"))
                 {
                     // A path that cannot be read gives null and that process is skipped.
-                    var path = global::Mirage.Check.Platform.Native.ImagePath(p);
+                    var path = Native.ImagePath(p);
                     if (path != null) AddCandidate(Path.GetDirectoryName(path), "running launcher");
                 }
             }
-            catch (System.Exception) { }
+            catch (Exception) { }
 
             // 5) デスクトップのショートカット（Mirage.Launcher.exe を指すもの）
             foreach (var sf in new[] {
@@ -110,7 +111,7 @@ namespace Mirage.Check.Checks
                             AddCandidate(Path.GetDirectoryName(target), "desktop shortcut");
                     }
                 }
-                catch (System.Exception) { }
+                catch (Exception) { }
             }
 
             // Search runs only when no clue produced a candidate, so a valid chosen or remembered
@@ -129,10 +130,10 @@ namespace Mirage.Check.Checks
             var roots = new List<string>();
             foreach (var sf in new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Personal })
             {
-                try { roots.Add(Environment.GetFolderPath(sf)); } catch (System.Exception) { }
+                try { roots.Add(Environment.GetFolderPath(sf)); } catch (Exception) { }
             }
             try { roots.Add(Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE") ?? "", "Downloads")); }
-            catch (System.Exception) { }
+            catch (Exception) { }
             foreach (var d in DriveInfo.GetDrives())
             {
                 try
@@ -143,10 +144,10 @@ namespace Mirage.Check.Checks
                     foreach (var sub in new[] { "Games", "Program Files", "Program Files (x86)" })
                         roots.Add(Path.Combine(root, sub));
                 }
-                catch (System.Exception) { }
+                catch (Exception) { }
             }
 
-            var skip = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { "Windows", "$Recycle.Bin", "System Volume Information", "ProgramData", "Recovery",
               "PerfLogs", "Config.Msi", "AppData", "node_modules", "WindowsApps", "Microsoft", "Common Files" };
 
@@ -198,7 +199,7 @@ namespace Mirage.Check.Checks
                             q.Enqueue((sub, depth + 1));
                         }
                     }
-                    catch (System.Exception) { }
+                    catch (Exception) { }
                 }
             }
         }
@@ -216,7 +217,7 @@ namespace Mirage.Check.Checks
                 sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
                 return sc?.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, sc, null) as string;
             }
-            catch (System.Exception) { return null; }
+            catch (Exception) { return null; }
             finally
             {
                 // Both COM objects are released in finally so an exception in CreateShortcut or
@@ -233,7 +234,7 @@ namespace Mirage.Check.Checks
             // "C:\Games\Mirage\" and C:\Games\Mirage become the same candidate. A path that cannot
             // be normalised is dropped.
             try { dir = Path.GetFullPath(dir.Trim().Trim('"')).TrimEnd('\\'); }
-            catch (System.Exception) { return; }
+            catch (Exception) { return; }
             if (!IsGameFolder(dir)) return;
             // Duplicates are compared ignoring case, as Windows paths are; the first source found
             // keeps the entry.
@@ -254,7 +255,7 @@ namespace Mirage.Check.Checks
                 return File.Exists(Path.Combine(dir, "Mirage.Launcher.exe"))
                     || (Directory.Exists(Path.Combine(dir, "ressystem")) && Directory.Exists(Path.Combine(dir, "reschar")));
             }
-            catch (System.Exception) { return false; }
+            catch (Exception) { return false; }
         }
     }
 }

@@ -799,7 +799,7 @@ internal static class FolderChecks
                 string when = Convert.ToString(o["InitialDetectionTime"])!;
                 // Converts the WMI date string to local time. If it cannot be parsed, the raw text
                 // is shown.
-                try { when = System.Management.ManagementDateTimeConverter.ToDateTime(when).ToString("yyyy-MM-dd HH:mm"); }
+                try { when = ManagementDateTimeConverter.ToDateTime(when).ToString("yyyy-MM-dd HH:mm"); }
                 catch (Exception) { }
                 hits.Add(when + "  " + tn + "  " + string.Join("; ", res.Take(3)));
             }

@@ -29,7 +29,7 @@ public sealed class ChamferBorder : Decorator
         Panel.BackgroundProperty.AddOwner(typeof(ChamferBorder),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
     public static readonly DependencyProperty BorderBrushProperty =
-        System.Windows.Controls.Border.BorderBrushProperty.AddOwner(typeof(ChamferBorder),
+        Border.BorderBrushProperty.AddOwner(typeof(ChamferBorder),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
     /// <summary>
     /// A single double rather than a Thickness, because the ring is inset evenly on all sides,
@@ -41,7 +41,7 @@ public sealed class ChamferBorder : Decorator
                 FrameworkPropertyMetadataOptions.AffectsMeasure |
                 FrameworkPropertyMetadataOptions.AffectsRender));
     public static readonly DependencyProperty PaddingProperty =
-        System.Windows.Controls.Border.PaddingProperty.AddOwner(typeof(ChamferBorder),
+        Border.PaddingProperty.AddOwner(typeof(ChamferBorder),
             new FrameworkPropertyMetadata(default(Thickness), FrameworkPropertyMetadataOptions.AffectsMeasure));
 
     /// <summary>How far, in device-independent pixels, the corner is cut.</summary>

@@ -12,16 +12,16 @@ public sealed class StateBrush : IValueConverter
     /// <summary>
     /// Brushes are frozen so they can be shared by every row and read from any thread.
     /// </summary>
-    public static readonly System.Windows.Media.SolidColorBrush Ok = Mirage.Check.Ui.StateBrush.B("#4CD07D");
-    public static readonly System.Windows.Media.SolidColorBrush Warn = Mirage.Check.Ui.StateBrush.B("#FFB547");
-    public static readonly System.Windows.Media.SolidColorBrush Problem = Mirage.Check.Ui.StateBrush.B("#E0563F");
-    public static readonly System.Windows.Media.SolidColorBrush Info = Mirage.Check.Ui.StateBrush.B("#8FB6E8");
-    public static readonly System.Windows.Media.SolidColorBrush Running = Mirage.Check.Ui.StateBrush.B("#FF6A1A");
-    public static readonly System.Windows.Media.SolidColorBrush Idle = Mirage.Check.Ui.StateBrush.B("#6E6258");
+    public static readonly SolidColorBrush Ok = B("#4CD07D");
+    public static readonly SolidColorBrush Warn = B("#FFB547");
+    public static readonly SolidColorBrush Problem = B("#E0563F");
+    public static readonly SolidColorBrush Info = B("#8FB6E8");
+    public static readonly SolidColorBrush Running = B("#FF6A1A");
+    public static readonly SolidColorBrush Idle = B("#6E6258");
 
-    private static System.Windows.Media.SolidColorBrush B(string hex)
+    private static SolidColorBrush B(string hex)
     {
-        var b = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+        var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         b.Freeze();
         return b;
     }
