@@ -176,8 +176,8 @@ internal static class WindowsChecks
             }
         }
         catch (Exception) { }
-        // Each WMI query can fail on its own without stopping the rest. The result is always Info,
-        // because hardware never decides a problem.
+        // One try holds all three WMI queries, so a failing query ends the list there and keeps the
+        // lines before it. The result is always Info, because hardware never decides a problem.
         it.Set(State.Info, "معلومات جهازك (تذهب مع التقرير إن أرسلته).");
         return Task.CompletedTask;
     }
